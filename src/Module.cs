@@ -1,0 +1,13 @@
+/*
+ * Holds a native handle that DepthSensor fills and passes to native calls.
+ */
+using System;
+
+namespace nuitrack
+{
+	public class Module
+	{
+		protected IntPtr ptr;
+		public IntPtr Ptr{get{ return ptr; } }
+	}
+}
