@@ -770,7 +770,7 @@ namespace nuitrack
         public int YRes { get { return yres; } }
 
         /// <summary>
-        /// Horizontal field of view in degrees.
+        /// Horizontal field of view in radians.
         /// </summary>
 		public float HFOV { get { return hfov; } }
 	}
