@@ -32,7 +32,6 @@ namespace nuitrack
 			NativeImporter.throwException (exc);
 
 			//get mode
-			mode = new OutputMode ();
 			NativeImporter.nuitrack_GetDepthSensorOutputMode (ptr, out mode);
 
 			cX = mode.XRes/2f;

@@ -1,5 +1,5 @@
 /*
- * Holds a native handle that DepthSensor fills and passes to native calls.
+ * Holds the native handle that each module's constructor fills and passes to native calls.
  */
 using System;
 
